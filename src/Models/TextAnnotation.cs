@@ -1,7 +1,5 @@
 namespace QuaroLio.App.Models;
 
-public enum TextAlign { Left, Center, Right }
-
 /// <summary>
 /// A positioned text box.
 /// </summary>
