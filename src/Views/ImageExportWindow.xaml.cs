@@ -116,10 +116,10 @@ namespace QuaroLio.App.Views
 
         private void OnFormatChanged(object sender, RoutedEventArgs e) => UpdatePreviewLabels();
         /// <summary>
-        /// With an editable combo box, SelectionChanged fires only when a list item is picked, so
-        /// typed DPI text does not refresh the preview.
+        /// Listens to the editable combo box's text, so both a picked item and typed DPI text
+        /// refresh the preview after the text has changed.
         /// </summary>
-        private void OnDpiChanged(object sender, SelectionChangedEventArgs e) => UpdatePreviewLabels();
+        private void OnDpiChanged(object sender, TextChangedEventArgs e) => UpdatePreviewLabels();
         private void OnNameChanged(object sender, TextChangedEventArgs e) => UpdatePreviewLabels();
         private void OnQualityChanged(object sender, RoutedPropertyChangedEventArgs<double> e) => UpdatePreviewLabels();
 
