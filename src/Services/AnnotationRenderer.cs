@@ -52,9 +52,7 @@ public static class AnnotationRenderer
             dc.DrawRectangle(background, border == null ? null : new Pen(border, t.BorderWidthMm * pxPerMm), box);
 
         double pad = t.PaddingMm * pxPerMm;
-        var typeface = new Typeface(new FontFamily(t.FontFamily), t.Italic ? FontStyles.Italic : FontStyles.Normal,
-            t.Bold ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal);
-        var text = new FormattedText(t.Text, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, typeface,
+        var text = new FormattedText(t.Text, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, TypefaceOf(t),
             t.FontSizePt * PaperCatalog.MmPerPoint * pxPerMm, BrushOf(t.Foreground) ?? Brushes.Black, pixelsPerDip)
         {
             MaxTextWidth = Math.Max(1, box.Width - 2 * pad),
@@ -67,6 +65,11 @@ public static class AnnotationRenderer
         };
         dc.DrawText(text, new Point(box.X + pad, box.Y + pad));
     }
+
+    /// <summary>The typeface of a text annotation (its family, bold and italic).</summary>
+    public static Typeface TypefaceOf(TextAnnotation t)
+        => new(new FontFamily(t.FontFamily), t.Italic ? FontStyles.Italic : FontStyles.Normal,
+            t.Bold ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal);
 
     private static void DrawShape(DrawingContext dc, ShapeAnnotation s, Rect box, double pxPerMm)
     {

@@ -18,7 +18,8 @@ namespace QuaroLio.App.Services;
 public static class XpsPages
 {
     private const double MmPerDip = 25.4 / 96;
-    private static readonly Dictionary<string, DocumentPaginator> Open = new();
+    /// <summary>Open documents by SourceDocument.Id; the document is kept so its package stays open.</summary>
+    private static readonly Dictionary<string, (XpsDocument Document, DocumentPaginator Pages)> Open = new();
 
     /// <summary>Opens the document, adds it to book.Sources and returns a page for each of its pages.</summary>
     public static List<PageItem> Import(BookDocument book, string path)
@@ -37,7 +38,7 @@ public static class XpsPages
         }
         var source = new SourceDocument { Path = path, DisplayName = Path.GetFileNameWithoutExtension(path) };
         book.Sources.Add(source);
-        Open[source.Id] = paginator;
+        Open[source.Id] = (xps, paginator);
 
         var pages = new List<PageItem>();
         for (int i = 0; i < paginator.PageCount; i++)
@@ -52,7 +53,7 @@ public static class XpsPages
     /// <summary>The page on white at <paramref name="dpi"/>, with its annotations when asked.</summary>
     public static BitmapSource Render(BookDocument book, PageItem page, double dpi, bool withAnnotations)
     {
-        var docPage = Open[page.SourceId].GetPage(page.PageIndex);
+        var docPage = Open[page.SourceId].Pages.GetPage(page.PageIndex);
         var paper = new Rect(0, 0, page.PaperWidthMm / MmPerDip, page.PaperHeightMm / MmPerDip);
         var bitmap = new RenderTargetBitmap((int)Math.Round(page.PaperWidthMm / 25.4 * dpi),
             (int)Math.Round(page.PaperHeightMm / 25.4 * dpi), dpi, dpi, PixelFormats.Pbgra32);
@@ -75,15 +76,18 @@ public static class XpsPages
     /// <summary>The page's printed text lines (its Glyphs elements), in mm.</summary>
     public static List<TextBlockInfo> TextBlocks(BookDocument book, PageItem page)
     {
-        var root = Open[page.SourceId].GetPage(page.PageIndex).Visual;
+        var root = Open[page.SourceId].Pages.GetPage(page.PageIndex).Visual;
         var blocks = new List<TextBlockInfo>();
         foreach (var glyphs in GlyphsIn(root))
         {
             if (string.IsNullOrWhiteSpace(glyphs.UnicodeString)) continue;
             var run = glyphs.ToGlyphRun();
-            var toPage = glyphs.TransformToAncestor(root);
-            var box = toPage.TransformBounds(run.ComputeAlignmentBox());
             var face = run.GlyphTypeface;
+            double em = glyphs.FontRenderingEmSize;
+            var toPage = glyphs.TransformToAncestor(root);
+            // The line's box: from the ascent above the baseline origin, the advances wide, a line high.
+            var box = toPage.TransformBounds(new Rect(glyphs.OriginX, glyphs.OriginY - face.Baseline * em,
+                run.AdvanceWidths.Sum(), face.Height * em));
             blocks.Add(new TextBlockInfo
             {
                 XMm = box.X * MmPerDip,
@@ -91,7 +95,7 @@ public static class XpsPages
                 WidthMm = box.Width * MmPerDip,
                 HeightMm = box.Height * MmPerDip,
                 Text = glyphs.UnicodeString.Trim(),
-                FontSizePt = glyphs.FontRenderingEmSize * 72 / 96,
+                FontSizePt = em * 72 / 96,
                 FontName = face.Win32FamilyNames.Values.FirstOrDefault() ?? "",
                 FontFamily = face.FamilyNames.Values.FirstOrDefault() ?? "",
                 BaselineMm = toPage.Transform(new Point(glyphs.OriginX, glyphs.OriginY)).Y * MmPerDip,

@@ -37,7 +37,7 @@ public class InstanceTests
     }
 
     [Fact]
-    public void Arguments_arrive_whole()
+    public async Task Arguments_arrive_whole()
     {
         Assert.True(InstanceRegistry.TryClaimNumber());
         using var single = new SingleInstance();
@@ -48,8 +48,8 @@ public class InstanceTests
         {
             var sent = new[] { "/job", @"C:\印刷 ジョブ\見積 書.xps" };
             Assert.True(SingleInstance.SendToAnyRunning(sent, 3000));
-            Assert.True(received.Task.Wait(3000));
-            Assert.Equal(sent, received.Task.Result);
+            Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(3000)));
+            Assert.Equal(sent, await received.Task);
         }
         finally { InstanceRegistry.Release(); }
     }
