@@ -239,7 +239,8 @@ namespace QuaroLio.App
             }
         }
 
-        private void OnMouseUp(object sender, MouseButtonEventArgs e)
+        /// <summary>Ends a drag on release, or when the capture is lost (a dialog coming up mid-drag).</summary>
+        private void OnMouseUp(object sender, MouseEventArgs e)
         {
             var done = _dragging;
             if (done is null) return;

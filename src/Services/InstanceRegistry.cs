@@ -11,7 +11,7 @@ namespace QuaroLio.App.Services;
 /// </summary>
 public static class InstanceRegistry
 {
-    public const int MaxInstances = 16;
+    private const int MaxInstances = 16;
 
     private static readonly string Dir = Path.Combine(AppPaths.DataDir, "instances");
     private static readonly object Gate = new();
@@ -119,6 +119,7 @@ public static class InstanceRegistry
         }
     }
 
+    /// <summary>Frees the number and the role; Number stays, so the work folder can still be cleaned.</summary>
     public static void Release()
     {
         lock (Gate)

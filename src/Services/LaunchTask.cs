@@ -9,7 +9,7 @@ namespace QuaroLio.App.Services;
 /// </summary>
 public static class LaunchTask
 {
-    public static string TaskName => $"ALL-JOINT-PRINTER ({Environment.UserName})";
+    private static string TaskName => $"ALL-JOINT-PRINTER ({Environment.UserName})";
 
     /// <summary>Registers the task once; logs its failures and never throws.</summary>
     public static void EnsureRegistered()

@@ -8,7 +8,7 @@ namespace QuaroLio.App.Services;
 public static class PrintQueue
 {
     /// <summary>The program's own virtual printer.</summary>
-    public const string OwnPrinterName = "ALL-JOINT-PRINTER";
+    private const string OwnPrinterName = "ALL-JOINT-PRINTER";
 
     /// <summary>Removes the completed or printed jobs left in the queue; null means the program's own printer.</summary>
     public static void RemoveFinished(string? printerName)
