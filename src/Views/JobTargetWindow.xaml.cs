@@ -68,6 +68,8 @@ namespace QuaroLio.App.Views
             PreviewKeyDown += (_, _) => StopCountdown();
 
             _timer.Tick += OnTick;
+            // Closing by the title bar stops the countdown too, so no tick reaches a closed window.
+            Closed += (_, _) => _timer.Stop();
             // The timer starts only once the window is shown, so the full ten seconds count from
             // display.
             Loaded += (_, _) =>
