@@ -8,9 +8,9 @@ using QuaroLio.App.Services;
 namespace QuaroLio.App.Controls
 {
     /// <summary>
-    /// Overlay que pinta las anotaciones de la página encima de su vista previa.
+    /// Overlay that paints a page's annotations over its preview.
     ///
-    /// Geometría: las anotaciones se guardan en milímetros. Las renderizamos escalando con
+    /// Geometry: annotations are stored in millimetres and drawn scaled by
     /// ActualWidth/PaperWidthMm.
     /// </summary>
     public sealed class AnnotationLayer : FrameworkElement
@@ -93,7 +93,7 @@ namespace QuaroLio.App.Controls
             // gives 3 px/mm.
             double sx = ActualWidth / p.PaperWidthMm;
 
-            // Recorte a la página.
+            // Clip to the page.
             dc.PushClip(new RectangleGeometry(new Rect(0, 0, ActualWidth, ActualHeight)));
             AnnotationRenderer.DrawWpf(dc, p.Annotations, sx, AssetImages.Get, 1.0);
             dc.Pop();
