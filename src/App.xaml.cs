@@ -26,7 +26,7 @@ namespace QuaroLio.App
 
             DispatcherUnhandledException += (_, args) =>
             {
-                AppPaths.Log("未処理例外: " + args.Exception?.ToString());
+                AppPaths.Log("未処理例外: " + args.Exception);
                 MessageBox.Show("予期しないエラーが発生しました。\n\n" + args.Exception.Message,
                     "ALL-JOINT-PRINTER", MessageBoxButton.OK, MessageBoxImage.Error);
                 // Marking the exception handled keeps the app running after the message is shown.
@@ -42,7 +42,7 @@ namespace QuaroLio.App
                 && (tray || isJob) && InstanceRegistry.AnyAlive())
             {
                 string[] fwd = e.Args.Length > 0 ? e.Args : new[] { "/activate" };
-                // If no running copy accepts the arguments within 3000, this copy starts up on its
+                // If no running copy accepts the arguments within 3000 ms, this copy starts up on its
                 // own instead.
                 if (SingleInstance.SendToAnyRunning(fwd, 3000))
                 {

@@ -69,10 +69,8 @@ namespace QuaroLio.App.Views
         /// </summary>
         private ImageExportOptions BuildOptions()
         {
-            int dpi = 200;
-            // TryParse sets dpi to 0 on failure, so the 200 default on the line above is lost; the
-            // check below restores it for unparsable or non-positive text.
-            int.TryParse(DpiCombo.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out dpi);
+            // TryParse gives 0 on failure, so unparsable or non-positive text falls back to 200.
+            int.TryParse(DpiCombo.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int dpi);
             if (dpi <= 0) dpi = 200;
             return new ImageExportOptions
             {
@@ -153,7 +151,7 @@ namespace QuaroLio.App.Views
             {
                 // Defaults are saved only after the export completes; a failed export leaves the
                 // stored settings untouched.
-                var files = await ImageExporter.ExportAsync(_book, _pages, opt, progress, default(CancellationToken));
+                var files = await ImageExporter.ExportAsync(_book, _pages, opt, progress, CancellationToken.None);
                 var s = AppSettings.Current;
                 s.ImageExportDpi = opt.Dpi;
                 s.ImageExportQuality = opt.Quality;
