@@ -6,7 +6,7 @@ public sealed class ShapeAnnotation : Annotation
     private ShapeKind _shape = ShapeKind.Rectangle;
     private string _stroke = "#FF000000";
     private double _strokeWidthMm = 0.5;
-    private string _fill;
+    private string? _fill;
     private StrokeStyle _dash;
     private bool _flipped;
 
@@ -24,7 +24,7 @@ public sealed class ShapeAnnotation : Annotation
     /// </summary>
     public double StrokeWidthMm { get => _strokeWidthMm; set { var v = System.Math.Clamp(value, 0.05, 30.0); if (System.Math.Abs(_strokeWidthMm - v) > 1e-6) { _strokeWidthMm = v; Raise(nameof(StrokeWidthMm)); } } }
     /// <summary>塗りつぶし色。</summary>
-    public string FillColor { get => _fill; set { if (_fill != value) { _fill = value; Raise(nameof(FillColor)); } } }
+    public string? FillColor { get => _fill; set { if (_fill != value) { _fill = value; Raise(nameof(FillColor)); } } }
     public StrokeStyle Dash { get => _dash; set { if (_dash != value) { _dash = value; Raise(nameof(Dash)); } } }
     /// <summary>矩形と逆向き（右上がり）の対角線で作った線か。</summary>
     public bool Flipped { get => _flipped; set { if (_flipped != value) { _flipped = value; Raise(nameof(Flipped)); } } }
