@@ -290,7 +290,7 @@ namespace QuaroLio.App
             asset.PixelHeight = bitmap.PixelHeight;
             double ratio = (double)asset.PixelWidth / asset.PixelHeight;
             // The picture's size at 96 dpi, at most half the page wide.
-            double width = Math.Min(asset.PixelWidth * 25.4 / 96, _page!.PaperWidthMm / 2);
+            double width = Math.Min(asset.PixelWidth / PxPerMm, _page!.PaperWidthMm / 2);
             AddAnnotation(new ImageAnnotation
             {
                 AssetId = asset.Id, AspectRatio = ratio, XMm = mm.X, YMm = mm.Y, WidthMm = width, HeightMm = width / ratio,
